@@ -1,0 +1,16 @@
+using System;
+
+[Serializable]
+public class PELVALIXWheelsParticlesData
+{
+}
+
+[Serializable]
+public class PELVALIXWheelsBurnoutData
+{
+}
+
+[Serializable]
+public class PELVALIXWheelTiresSparkData
+{
+}
