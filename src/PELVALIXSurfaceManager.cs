@@ -515,11 +515,12 @@ public sealed class PELVALIXSurfaceManager : Singletone<PELVALIXSurfaceManager>
             for (int i = 0; i < m_surfaceMeshInfoList.Length; i++)
             {
                 var sumi = m_surfaceMeshInfoList[i];
+                var original = sumi;
                 for (int j = 0; j < m_freeMeshes.Count; j++)
                 {
                     var fm = m_freeMeshes[j];
-                    if (fm.vertRange.start < sumi.vertRange.start) { sumi.vertRange.start -= fm.vertRange.length; }
-                    if (fm.trisRange.start < sumi.trisRange.start) { sumi.trisRange.start -= fm.trisRange.length; }
+                    if (fm.vertRange.start < original.vertRange.start) { sumi.vertRange.start -= fm.vertRange.length; }
+                    if (fm.trisRange.start < original.trisRange.start) { sumi.trisRange.start -= fm.trisRange.length; }
                 }
 
                 m_surfaceMeshInfoList[i] = sumi;

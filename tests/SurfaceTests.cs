@@ -199,6 +199,23 @@ public sealed class SurfaceTests : IDisposable
     }
 
     [Fact]
+    public void FreeUnusedMemoryKeepsLiveMeshesSmoothing()
+    {
+        var first = Make(0f, Program.KerbMesh(), kerb);
+        var second = Make(3f, Program.KerbMesh(), kerb);
+        Make(6f, Program.KerbMesh(), kerb);
+        var before = Ray(5.6f, 0.3f);
+
+        // Two freed slots, in rising order, before the live mesh.
+        first.gameObject.SetActive(false);
+        second.gameObject.SetActive(false);
+        PELVALIXSurfaceManager.FreeUnusedMemory();
+        var after = Ray(5.6f, 0.3f);
+        Assert.Equal(before.target, after.target);
+        Assert.Equal(before.normal, after.normal);
+    }
+
+    [Fact]
     public void EqualSizedMeshReusesFreedSlot()
     {
         var first = Make(0f, Program.KerbMesh(), kerb);
