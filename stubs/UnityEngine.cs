@@ -353,6 +353,9 @@ namespace UnityEngine
     {
         public static event Action quitting;
 
+        /// <summary>
+        /// Raises quitting. The process itself goes on, so a caller can still see what is left.
+        /// </summary>
         public static void Quit()
         {
             quitting?.Invoke();
