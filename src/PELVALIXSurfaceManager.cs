@@ -439,14 +439,15 @@ public sealed class PELVALIXSurfaceManager : Singletone<PELVALIXSurfaceManager>
         var posPtr = UnsafeUtility.PinGCArrayAndGetDataAddress(positionData, out var posHandle);
 
         // The normals are built in three steps: clear, accumulate every face normal, then
-        // normalize. Each step depends on the previous handle.
+        // normalize. Each step depends on the previous handle. Triangles share vertices, so the
+        // accumulation runs as one batch on one worker.
         var h1 = new Jobs.ResetNormals { normals = normalData }.Schedule(normalData.Length, 128);
         h1 = new Jobs.AddTriangleNormalToNormals
         {
             triangles = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<int>(triPtr, trisCount, Allocator.None),
             vertices = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<float3>(posPtr, vertCount, Allocator.None),
             normals = normalData
-        }.Schedule(triangleData.Length / 3, 32, h1);
+        }.Schedule(triangleData.Length / 3, Mathf.Max(1, triangleData.Length / 3), h1);
         h1 = new Jobs.NormalizeNormals { normals = normalData }.Schedule(normalData.Length, 128, h1);
 
         // The job chain must finish before the data is copied and the pins are released.
