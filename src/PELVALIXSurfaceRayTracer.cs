@@ -16,8 +16,8 @@ public sealed class PELVALIXSurfaceRayTracer : IRayTracer, IDisposable
 
     public JobHandle PrepareRayTrace(NativeArray<int> carUserData, NativeArray<int> carRaysStart, NativeArray<int> carRaysCount, int length, int maxRays, JobHandle depends)
     {
-        this.CreateOrResizeIfNeeded<RaycastCommand>(ref this.m_commands, maxRays);
-        this.CreateOrResizeIfNeeded<RaycastHit>(ref this.m_hits, maxRays);
+        this.CreateOrResizeIfNeeded(ref this.m_commands, maxRays);
+        this.CreateOrResizeIfNeeded(ref this.m_hits, maxRays);
         return depends;
     }
 
@@ -32,26 +32,26 @@ public sealed class PELVALIXSurfaceRayTracer : IRayTracer, IDisposable
     {
         // The views share memory with the persistent buffers, so length must not exceed the
         // maxRays last passed to PrepareRayTrace.
-        NativeArray<RaycastCommand> commands = this.GetSubArray<RaycastCommand>(this.m_commands, length);
-        NativeArray<RaycastHit> hits = this.GetSubArray<RaycastHit>(this.m_hits, length);
+        NativeArray<RaycastCommand> commands = this.GetSubArray(this.m_commands, length);
+        NativeArray<RaycastHit> hits = this.GetSubArray(this.m_hits, length);
         // Fills only indices below length, so stale data left in the uninitialized buffers beyond
         // that is never read.
         depends = new SetCommandsJob
         {
-            layerMask = (int)layerMask,
+            layerMask = layerMask,
             origins = origins,
             directions = directions,
             maxDistances = maxDistances,
             commands = commands
-        }.Schedule<SetCommandsJob>(length, 4, depends);
+        }.Schedule(length, 4, depends);
         // Each chain step depends on the previous handle, so hits are read only after the batch
         // raycast finishes.
         depends = RaycastCommand.ScheduleBatch(commands, hits, 4, depends);
         depends = new GetResultsJob
         {
-            hits = hits.Slice<RaycastHit>().SliceConvert<ExposedHit>(),
+            hits = hits.Slice().SliceConvert<ExposedHit>(),
             results = results
-        }.Schedule<GetResultsJob>(length, 4, depends);
+        }.Schedule(length, 4, depends);
         // Receives the same hits and results after GetResultsJob has written the results.
         depends = PELVALIXSurfaceManager.ScheduleJobs(results, hits, length, 4, depends);
         return depends;
@@ -63,7 +63,7 @@ public sealed class PELVALIXSurfaceRayTracer : IRayTracer, IDisposable
     /// </summary>
     private unsafe NativeArray<T> GetSubArray<T>(NativeArray<T> array, int length) where T : struct
     {
-        return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<T>(NativeArrayUnsafeUtility.GetUnsafePtr<T>(array), length, Allocator.Invalid);
+        return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<T>(array.GetUnsafePtr(), length, Allocator.Invalid);
     }
 
     private void CreateOrResizeIfNeeded<T>(ref NativeArray<T> array, int length) where T : struct
