@@ -687,8 +687,8 @@ public sealed class PELVALIXSurfaceManager : Singletone<PELVALIXSurfaceManager>
         var normal = n0;
 
         // When y + z is zero the point is v0 itself, so position and normal stay v0 and n0.
-        var rcp = baryCoord.y + baryCoord.z;
-        if (math.abs(rcp) > math.FLT_MIN_NORMAL)
+        var weightSum = baryCoord.y + baryCoord.z;
+        if (math.abs(weightSum) > math.FLT_MIN_NORMAL)
         {
             var prcp = math.rcp(baryCoord.y + baryCoord.z);
             // prec is where the ray from v0 through the hit meets edge v1–v2. For weights (1/3,
