@@ -492,10 +492,10 @@ public sealed class PELVALIXSurfaceManager : Singletone<PELVALIXSurfaceManager>
     /// The destination must already be sized to hold start + count elements. The callers resize or
     /// reuse a slot of exact length first.
     /// </summary>
-    private unsafe void CopyRange<T>(NativeList<T> array, int start, void* elements, int count) where T : unmanaged
+    private unsafe void CopyRange<T>(NativeList<T> list, int start, void* elements, int count) where T : unmanaged
     {
         var typeSize = UnsafeUtility.SizeOf<T>();
-        UnsafeUtility.MemCpy((byte*)array.GetUnsafePtr() + start * typeSize, elements, typeSize * count);
+        UnsafeUtility.MemCpy((byte*)list.GetUnsafePtr() + start * typeSize, elements, typeSize * count);
     }
 
     /// <summary>
