@@ -690,7 +690,7 @@ public sealed class PELVALIXSurfaceManager : Singletone<PELVALIXSurfaceManager>
         var weightSum = baryCoord.y + baryCoord.z;
         if (math.abs(weightSum) > math.FLT_MIN_NORMAL)
         {
-            var prcp = math.rcp(baryCoord.y + baryCoord.z);
+            var prcp = math.rcp(weightSum);
             // prec is where the ray from v0 through the hit meets edge v1–v2. For weights (1/3,
             // 1/3, 1/3), prcp is 1.5, prec is the edge midpoint, p is 0.5 and gamma is 2/3.
             var prec = v0 + (v1 - v0) * (prcp * baryCoord.y) + (v2 - v0) * (prcp * baryCoord.z);
